@@ -1,0 +1,9 @@
+namespace Obrotro.DeliveryServices.Clients.AuthManager
+{
+    public enum HttpFailureReason
+    {
+        Unknown,
+        FailedToConnect,
+        FailedToSecurelyConnect
+    }
+}
